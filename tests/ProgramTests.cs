@@ -3,7 +3,7 @@ using AlviRel.Setup;
 using Xunit;
 
 namespace AlviRel.Setup.Tests {
-    public class OptionsTests {
+    public class ProgramTests {
         [Fact]
         public void ReadsWhatTheInstallerPasses() {
             Options options = Options.Parse(new string[] {
@@ -44,7 +44,7 @@ namespace AlviRel.Setup.Tests {
         }
 
         [Fact]
-        public void TraceWritesBesideTheStatePath() {
+        public void TraceWritesBesideTheStatePathOrElseToTheTempFolder() {
             string state = Path.Combine(Path.GetTempPath(), "caldalin-test-" + Path.GetRandomFileName());
             try {
                 Program.Trace(Options.Parse(new string[] { "--state", state }), "told installer: install");
@@ -52,6 +52,9 @@ namespace AlviRel.Setup.Tests {
             } finally {
                 File.Delete(state + ".log");
             }
+            string line = "no state " + Path.GetRandomFileName();
+            Program.Trace(Options.Parse(new string[] { "--demo" }), line);
+            Assert.Contains(line, File.ReadAllText(Path.Combine(Path.GetTempPath(), "CaldaLin.log")));
         }
     }
 }
