@@ -1,5 +1,4 @@
 using System.IO;
-using AlviRel.Setup;
 using Xunit;
 
 namespace AlviRel.Setup.Tests {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using AlviRel.Setup;
 using Xunit;
 
 namespace AlviRel.Setup.Tests {
