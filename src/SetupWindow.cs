@@ -152,6 +152,8 @@ namespace AlviRel.Setup
 
         private void Start()
         {
+            // Install is pressed only once: a second press, or autoplay after a press, is ignored.
+            if (phase != Phase.Welcome) return;
             // If the app is running, the user is asked first. The "close app" button then goes
             // straight to Go.
             if (AppRunning())
@@ -382,7 +384,13 @@ namespace AlviRel.Setup
                     // between two checks. Without this, a finished install would be reported as
                     // failed.
                     heard = Heard();
-                    if (heard != null && heard.StartsWith("done")) { done = true; return; }
+                    if (heard != null && heard.StartsWith("done"))
+                    {
+                        var lines = heard.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                        launchLink = lines.Length > 1 ? lines[1].Trim() : null;
+                        done = true;
+                        return;
+                    }
                     int code = 0;
                     try { code = installer.ExitCode; } catch { }
                     ShowFailed("installer ended with " + code);
