@@ -489,8 +489,7 @@ namespace AlviRel.Setup
         }
 
         /// <summary>
-        /// These thresholds match the ones Pen uses, so a chip is lit while the pen is drawing that
-        /// part.
+        /// Pen uses the same test, so a chip is lit while the pen is drawing that part.
         /// </summary>
         private static bool Live(Stroke s) { return s.Value > 0.002 && s.Value < 0.995; }
 
@@ -541,11 +540,11 @@ namespace AlviRel.Setup
 
             // At the end of whatever is being drawn.
             Stroke drawing = null;
-            foreach (var w in walls) if (w.Value > 0.002 && w.Value < 0.995) drawing = w;
+            foreach (var w in walls) if (Live(w)) drawing = w;
             // Dashed runs never get the pen. Later matches override earlier ones, so the dimension
             // wins over runs, and runs over walls.
-            foreach (var r in runs) if (!r.Dashed && r.Value > 0.002 && r.Value < 0.995) drawing = r;
-            if (dim.Value > 0.002 && dim.Value < 0.995) drawing = dim;
+            foreach (var r in runs) if (!r.Dashed && Live(r)) drawing = r;
+            if (Live(dim)) drawing = dim;
 
             // The pen fades at a fixed 20% per frame, not by dt.
             pen.Opacity += ((drawing != null ? 1 : 0) - pen.Opacity) * 0.2;
