@@ -178,8 +178,7 @@ namespace AlviRel.Setup
             Tell("install");
 
             Find<Button>("CloseButton").Visibility = Visibility.Hidden;
-            var task = Find<TaskbarItemInfo>("Taskbar");
-            task.ProgressState = TaskbarItemProgressState.Normal;
+            Find<TaskbarItemInfo>("Taskbar").ProgressState = TaskbarItemProgressState.Normal;
 
             Swap(true, () =>
             {
@@ -203,8 +202,7 @@ namespace AlviRel.Setup
         private void ShowDone()
         {
             phase = Phase.Done;
-            var task = Find<TaskbarItemInfo>("Taskbar");
-            task.ProgressState = TaskbarItemProgressState.None;
+            Find<TaskbarItemInfo>("Taskbar").ProgressState = TaskbarItemProgressState.None;
 
             // The building's there now - and it stays there for good.
             Find<Button>("CloseButton").Visibility = Visibility.Visible;
@@ -231,8 +229,7 @@ namespace AlviRel.Setup
         {
             phase = Phase.Failed;
             Program.Trace(o, "failed: " + why);
-            var task = Find<TaskbarItemInfo>("Taskbar");
-            task.ProgressState = TaskbarItemProgressState.Error;
+            Find<TaskbarItemInfo>("Taskbar").ProgressState = TaskbarItemProgressState.Error;
             Find<Button>("CloseButton").Visibility = Visibility.Visible;
             Swap(true, () =>
             {
