@@ -46,7 +46,7 @@ namespace AlviRel.Setup
         private double measured, shown;
         private double startT;
         private bool done;
-        private string launchLink;
+        private string launchPath;
 
         private Process installer;
         private volatile bool measuring;
@@ -247,16 +247,16 @@ namespace AlviRel.Setup
         private void Enter()
         {
             var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-            var wait = TimeSpan.FromMilliseconds(520);
+            var duration = TimeSpan.FromMilliseconds(520);
 
             Find<Grid>("Root").BeginAnimation(UIElement.OpacityProperty,
-                new DoubleAnimation(0, 1, wait) { EasingFunction = ease });
+                new DoubleAnimation(0, 1, duration) { EasingFunction = ease });
             Find<ScaleTransform>("RootScale").BeginAnimation(ScaleTransform.ScaleXProperty,
-                new DoubleAnimation(0.965, 1, wait) { EasingFunction = ease });
+                new DoubleAnimation(0.965, 1, duration) { EasingFunction = ease });
             Find<ScaleTransform>("RootScale").BeginAnimation(ScaleTransform.ScaleYProperty,
-                new DoubleAnimation(0.965, 1, wait) { EasingFunction = ease });
+                new DoubleAnimation(0.965, 1, duration) { EasingFunction = ease });
             Find<TranslateTransform>("RootShift").BeginAnimation(TranslateTransform.YProperty,
-                new DoubleAnimation(10, 0, wait) { EasingFunction = ease });
+                new DoubleAnimation(10, 0, duration) { EasingFunction = ease });
 
             foreach (var n in new[] { "Paper", "Fold", "Tags" })
                 Find<FrameworkElement>(n).BeginAnimation(UIElement.OpacityProperty,
@@ -363,7 +363,7 @@ namespace AlviRel.Setup
                 // The message is "done" on its first line, optionally followed by the path to
                 // launch on the second line.
                 var parts = heard.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                launchLink = parts.Length > 1 ? parts[1].Trim() : null;
+                launchPath = parts.Length > 1 ? parts[1].Trim() : null;
                 done = true;
                 return;
             }
@@ -384,7 +384,7 @@ namespace AlviRel.Setup
                     if (heard != null && heard.StartsWith("done"))
                     {
                         var lines = heard.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                        launchLink = lines.Length > 1 ? lines[1].Trim() : null;
+                        launchPath = lines.Length > 1 ? lines[1].Trim() : null;
                         done = true;
                         return;
                     }
@@ -679,8 +679,8 @@ namespace AlviRel.Setup
             {
                 // The path the installer reported wins if it exists. Otherwise the exe in the
                 // install folder is used.
-                var exe = !string.IsNullOrEmpty(launchLink) && File.Exists(launchLink)
-                    ? launchLink
+                var exe = !string.IsNullOrEmpty(launchPath) && File.Exists(launchPath)
+                    ? launchPath
                     : System.IO.Path.Combine(o.Dir ?? "", o.Exe);
                 try
                 {
